@@ -211,6 +211,7 @@ namespace BrateLio
 			{
 				// load csv file
 				CSVReader objCSV = new CSVReader(_csvFile);
+				objCSV.LogMessage += new LogMessageDelegate(HandleLogMessage);
 				objCSV.LoadData();
 
 				_mailMerger = new MailMerger(objCSV, _dotTemplateWordFile, _targetWordFile);

@@ -124,7 +124,8 @@ namespace BrateLio
 					}
 				}
 
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(doc);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(doc))
+					System.Runtime.InteropServices.Marshal.ReleaseComObject(doc);
 				doc = null;
 				
 
@@ -133,6 +134,7 @@ namespace BrateLio
 			catch (Exception e)
 			{
 				_message = e.Message;
+				logMessage(this, _message);
 				return false;
 			}
 		}
@@ -156,7 +158,8 @@ namespace BrateLio
 			{
 				if (_WordApp != null)
 				{
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(_WordApp);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(_WordApp))
+						System.Runtime.InteropServices.Marshal.ReleaseComObject(_WordApp);
 
 					_WordApp = null;
 				}
@@ -260,6 +263,7 @@ namespace BrateLio
 			catch (Exception e)
 			{
 				_message = e.Message;
+				logMessage(this, _message);
 				return false;
 			}
 		}
