@@ -4,7 +4,6 @@
 // the text between the braces being its code. A line [header] starts the primary header, [footer] the primary footer,
 // [body] the body; text before any of them is body. A main document with a data source is saved with a first line
 // [datasource] PATH. Command bars, task panes, views and visibility are plain state.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -239,15 +238,12 @@ namespace Microsoft.Office.Interop.Word
 		internal Range(ApplicationClass app, string text)
 		{
 			App = app;
-			int start = text.IndexOf('{');
-			int end = start < 0 ? -1 : text.IndexOf('}', start);
-			while (end > -1)
+			int start, end;
+			while ((start = text.IndexOf('{')) > -1 && (end = text.IndexOf('}', start)) > -1)
 			{
 				Content.Add(text.Substring(0, start));
 				Content.Add(new Field(this, text.Substring(start + 1, end - start - 1)));
 				text = text.Substring(end + 1);
-				start = text.IndexOf('{');
-				end = start < 0 ? -1 : text.IndexOf('}', start);
 			}
 			Content.Add(text);
 		}
