@@ -8,7 +8,7 @@ namespace BrateLio
 {
 	public class CSVReader
 	{
-		private Encoding usedEncoding = Encoding.UTF7;
+		private Encoding usedEncoding = Encoding.Default;
 
 		private string _cvsSourceFile = string.Empty;
 

@@ -17,7 +17,7 @@ namespace BrateLio.Tests
 		{
 			Directory.CreateDirectory(_dir);
 			_log = Path.Combine(_dir, "log", "BrateLio.log");
-			_csv = Write("klanten.csv", "Aanhef;Naam;Plaats;Leeg\n\"beste\";\"Jansen\";UTRECHT;\nmevrouw;de Vries;Gouda;\n");
+			_csv = Write("klanten.csv", "Aanhef;Naam;Plaats;Leeg\n\"beste\";\"Jansen\";UTRECHT;\nmevrouw;de Vries+Co;Gouda;\n");
 			_dot = Write("brief.dot", "[header]\n{ MERGEFIELD Naam \\* Upper }\n[body]\n"
 				+ "{ MERGEFIELD Aanhef \\* FirstCap } { MERGEFIELD Naam \\b \"heer \" \\f \",\" }{ MERGEFIELD Leeg }{ MERGEFIELD Onbekend }\n"
 				+ "[footer]\n{ MERGEFIELD Plaats \\* Lower \\f \" (NL)\" }\n");
@@ -55,7 +55,7 @@ namespace BrateLio.Tests
 
 			Assert.Equal(new[] { "Beste heer Jansen,", "[header]", "JANSEN", "[footer]", "utrecht (NL)" },
 				File.ReadAllLines(Path.Combine(_dir, "brief-1.doc")));
-			Assert.Equal(new[] { "Mevrouw heer de Vries,", "[header]", "DE VRIES", "[footer]", "gouda (NL)" },
+			Assert.Equal(new[] { "Mevrouw heer de Vries+Co,", "[header]", "DE VRIES+CO", "[footer]", "gouda (NL)" },
 				File.ReadAllLines(Path.Combine(_dir, "brief-2.doc")));
 			Assert.False(File.Exists(_target));
 			Assert.EndsWith("Brivatro MailMerge succesvol afgerond..", File.ReadAllText(_log).Trim());
