@@ -10,7 +10,7 @@ namespace BrateLio
 	{
 		private Encoding usedEncoding = Encoding.Default;
 
-		private string _cvsSourceFile = string.Empty;
+		private string _csvSourceFile = string.Empty;
 
 		private ArrayList alResult = new ArrayList();
 
@@ -20,7 +20,7 @@ namespace BrateLio
 		internal event LogMessageDelegate LogMessage;
 
 		#region properties
-		public string StrSourceCSVPath { get { return _cvsSourceFile; } }
+		public string StrSourceCSVPath { get { return _csvSourceFile; } }
 		public List<Dictionary<string, string>> Rows { get { return _rows; } }
 		#endregion properties
 
@@ -29,7 +29,7 @@ namespace BrateLio
 		// Constructor
 		public CSVReader(string strSourcePath)
 		{
-			_cvsSourceFile = strSourcePath;
+			_csvSourceFile = strSourcePath;
 		}
 		#endregion constructor
 
@@ -52,13 +52,13 @@ namespace BrateLio
 
 		public bool LoadData()
 		{
-			int rows = getRows( _cvsSourceFile );
+			int rows = getRows( _csvSourceFile );
 
 			alResult.Clear();
 
 			string strRow = "";
 
-			using (StreamReader sr = new StreamReader(_cvsSourceFile, usedEncoding))
+			using (StreamReader sr = new StreamReader(_csvSourceFile, usedEncoding))
 			{
 				for (int n = 0; n < rows; n++)
 				{

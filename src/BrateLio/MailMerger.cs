@@ -187,10 +187,10 @@ namespace BrateLio
 		{
 			string returnName = name.Replace(" MERGEFIELD", "");
 			returnName = returnName.Replace(" ", "");
-			int startPosEmmet = returnName.IndexOf("\\");
-			if (startPosEmmet > -1)
+			int startPosSwitch = returnName.IndexOf("\\");
+			if (startPosSwitch > -1)
 			{
-				returnName = returnName.Remove(startPosEmmet);
+				returnName = returnName.Remove(startPosSwitch);
 			}
 			returnName = returnName.Replace("\"", "");
 			return returnName;
