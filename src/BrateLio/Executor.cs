@@ -343,9 +343,7 @@ namespace BrateLio
 		#region privates
 		private string GetPath(string filename)
 		{
-			string path = string.Empty;
-			path = filename.Substring(0, filename.Length - GetFileName(filename).Length);
-			return path;
+			return filename.Substring(0, filename.Length - GetFileName(filename).Length);
 		}
 
 		private void HandleLogMessage(object sender, string log)

@@ -118,9 +118,8 @@ namespace BrateLio
 						_WordApp.TaskPanes[Word.WdTaskPanes.wdTaskPaneMailMerge].Visible = true;
 						_WordApp.CommandBars["Mail Merge"].Visible = true;
 					}
-					catch (System.Exception e)
+					catch (System.Exception)
 					{
-						string s = e.Message;
 					}
 				}
 
@@ -150,9 +149,8 @@ namespace BrateLio
 					_WordApp.Quit(ref oFalse, ref _missing, ref _missing);
 				}
 			}
-			catch (System.Exception e)
+			catch (System.Exception)
 			{
-				string s = e.ToString();
 			}
 			finally
 			{
@@ -338,8 +336,7 @@ namespace BrateLio
 				if (fieldText.StartsWith(" MERGEFIELD"))
 				{
 					// Now I have all the information needed
-					bool succes = false;
-					succes = InsertText(row, myField, wordApp);
+					bool succes = InsertText(row, myField, wordApp);
 					if (!succes)
 					{
 						// delete the specified mergefield
