@@ -65,15 +65,15 @@ namespace BrateLio
 		#region merge helpers
 		public bool StartMailMerge(string version)
 		{
-			object readOnly = false;
+			object visible = false;
 			_WordApp.Visible = false;
 			try
 			{
-				object documentType = false;
+				object newTemplate = false;
 
 				Word.Document doc = _WordApp.Documents.Add(
-						ref _fileNameDot, ref documentType,
-						ref _missing, ref readOnly);
+						ref _fileNameDot, ref newTemplate,
+						ref _missing, ref visible);
 
 				doc.MailMerge.MainDocumentType = Word.WdMailMergeMainDocType.wdFormLetters;
 
@@ -197,7 +197,7 @@ namespace BrateLio
 		public bool StartBasic(string version)
 		{
 			_WordApp.Visible = false;
-			object readOnly = true;
+			object visible = true;
 			try
 			{
 				for (int i = 0; i < _rows.Count; i++)
@@ -205,7 +205,7 @@ namespace BrateLio
 					_fileNameDot = System.Convert.ToString(_fileNameDot).Replace(";", "");
 					Word.Document doc = _WordApp.Documents.Add(
 							ref _fileNameDot, ref _missing,
-							ref _missing, ref readOnly);
+							ref _missing, ref visible);
 
 					foreach (Word.Section wordSection in doc.Sections)
 					{
